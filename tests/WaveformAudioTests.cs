@@ -1,0 +1,351 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+using Zentelix.WaveformAudio;
+
+// The library's message boxes run on the test's thread: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Zentelix.WaveformAudio.Tests
+{
+    /// <summary>
+    /// The six jobs of the library, and the faults that they report in a message box.
+    /// Run under xvfb-run: a timer closes each box and keeps its text in shown_.
+    /// </summary>
+    public class WaveformAudioTests : IDisposable
+    {
+        private readonly List<string> shown_ = new List<string>();
+        private readonly List<string> files_ = new List<string>();
+        private readonly Timer closer_ = new Timer { Interval = 50 };
+
+        public WaveformAudioTests()
+        {
+            // Mono's message box is a form that keeps its text in msgbox_text.
+            closer_.Tick += (sender, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                {
+                    FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                    shown_.Add((string)text.GetValue(form));
+                    form.Close();
+                }
+            };
+            closer_.Start();
+        }
+
+        public void Dispose()
+        {
+            closer_.Dispose();
+            files_.ForEach(File.Delete);
+        }
+
+        // ---- job 1: read ----
+
+        [Fact]
+        public void Read_gives_length_rate_and_channels()
+        {
+            var wave = new WaveformAudio();
+
+            Assert.True(wave.Read(TempFile(Riff(Fmt(2, 16, 22050), Chunk("data", Samples(1, 2, 3, 4, 5, 6))))));
+
+            Assert.Equal(3, wave.Length);
+            Assert.Equal(22050, wave.SamplingFrq);
+            Assert.Equal(2, wave.NumberOfChannels);
+            Assert.Empty(shown_);
+        }
+
+        [Fact]
+        public void Read_passes_over_other_chunks_and_a_longer_fmt_chunk()
+        {
+            byte[] fmt = Chunk("fmt ", Fmt(1, 16, 8000).Skip(8).Concat(new byte[] { 0, 0 }).ToArray());
+            var wave = new WaveformAudio();
+
+            Assert.True(wave.Read(TempFile(Riff(fmt, Chunk("LIST", new byte[] { 1, 2, 3 }), Chunk("data", Samples(7, -7))))));
+            wave.ToShortMono();
+            var mono = new short[2];
+            wave.GetData(mono);
+
+            Assert.Equal(new short[] { 7, -7 }, mono);
+        }
+
+        public static IEnumerable<object[]> FaultyFiles()
+        {
+            byte[] fmt = Fmt(1, 16, 8000);
+            byte[] large = Encoding.ASCII.GetBytes("data").Concat(BitConverter.GetBytes(1024 * 1024 + 2)).ToArray();
+            byte[] truncated = Encoding.ASCII.GetBytes("data").Concat(BitConverter.GetBytes(8)).Concat(Samples(1)).ToArray();
+            yield return new object[] { null, "ファイルのオープンに失敗しました．" };
+            yield return new object[] { Encoding.ASCII.GetBytes("not a wave file"), "ウェーブフォームファイルではありません．" };
+            yield return new object[] { Riff(Fmt(1, 32, 8000, 3), Chunk("data", new byte[4])), "PCM 以外のデータ形式は扱えません．" };
+            yield return new object[] { Riff(Chunk("data", Samples(1))), "fmt チャンクが見つかりません．" };
+            yield return new object[] { Riff(fmt), "data チャンクが見つかりません．" };
+            yield return new object[] { Riff(fmt, large), "データ数が最大値（1MBytes）以上です．" };
+            yield return new object[] { Riff(fmt, truncated), "data チャンク読み取りエラー．" };
+        }
+
+        [Theory]
+        [MemberData(nameof(FaultyFiles))]
+        public void Read_reports_a_faulty_file(byte[] contents, string message)
+        {
+            string name = contents == null ? Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".wav") : TempFile(contents);
+
+            Assert.False(new WaveformAudio(1).Read(name));
+
+            Assert.Equal(new[] { message }, shown_);
+        }
+
+        // ---- job 2: convert to mono ----
+
+        [Fact]
+        public void ToShortMono_averages_stereo_and_GetData_gives_short_and_float()
+        {
+            var wave = new WaveformAudio();
+            wave.Read(TempFile(Riff(Fmt(2, 16, 8000), Chunk("data", Samples(1000, 3000, -32768, -32768, 32767, 32767)))));
+
+            wave.ToShortMono();
+            var mono = new short[3];
+            var real = new float[3];
+
+            Assert.Equal(3, wave.GetData(mono));
+            Assert.Equal(3, wave.GetData(real));
+            Assert.Equal(new short[] { 2000, -32768, 32767 }, mono);
+            Assert.Equal(new float[] { 2000, -32768, 32767 }, real);
+        }
+
+        [Theory]
+        [InlineData(1, 8, new byte[] { 0, 128, 255 }, new short[] { -32768, 0, 32512 })]
+        [InlineData(2, 8, new byte[] { 0, 0, 0, 255, 255, 255 }, new short[] { -32768, -128, 32512 })]
+        [InlineData(1, 16, new byte[] { 0, 128, 232, 3, 255, 127 }, new short[] { -32768, 1000, 32767 })]
+        public void ToShortMono_converts_8_bit_and_mono_data(int channels, int bits, byte[] data, short[] expected)
+        {
+            var wave = new WaveformAudio();
+            wave.Read(TempFile(Riff(Fmt(channels, bits, 8000), Chunk("data", data))));
+
+            wave.ToShortMono();
+            var mono = new short[expected.Length];
+            wave.GetData(mono);
+
+            Assert.Equal(expected, mono);
+        }
+
+        // ---- job 3: split stereo ----
+
+        [Fact]
+        public void ToShortStereo_splits_left_and_right()
+        {
+            var wave = new WaveformAudioEx();
+            wave.Read(TempFile(Riff(Fmt(2, 16, 8000), Chunk("data", Samples(1, -1, 2, -2)))));
+            var left = new short[2];
+            var right = new short[2];
+            var leftReal = new float[2];
+            var rightReal = new float[2];
+
+            Assert.True(wave.ToShortStereo());
+            Assert.Equal(2, wave.GetData(left, right));
+            wave.GetData(leftReal, rightReal);
+
+            Assert.Equal(new short[] { 1, 2 }, left);
+            Assert.Equal(new short[] { -1, -2 }, right);
+            Assert.Equal(new float[] { 1, 2 }, leftReal);
+            Assert.Equal(new float[] { -1, -2 }, rightReal);
+        }
+
+        [Fact]
+        public void ToShortStereo_converts_8_bit_data()
+        {
+            var wave = new WaveformAudioEx();
+            wave.Read(TempFile(Riff(Fmt(2, 8, 8000), Chunk("data", new byte[] { 0, 255 }))));
+            var left = new short[1];
+            var right = new short[1];
+
+            wave.ToShortStereo();
+            wave.GetData(left, right);
+
+            Assert.Equal(new short[] { -32768 }, left);
+            Assert.Equal(new short[] { 32512 }, right);
+        }
+
+        [Fact]
+        public void ToShortStereo_refuses_mono_data()
+        {
+            var wave = new WaveformAudioEx();
+            wave.Read(TempFile(Riff(Fmt(1, 16, 8000), Chunk("data", Samples(1)))));
+
+            Assert.False(wave.ToShortStereo());
+
+            Assert.Equal(new[] { "データがステレオではありません．" }, shown_);
+        }
+
+        // ---- job 4: set mono samples and write ----
+
+        [Fact]
+        public void SetData_and_Write_make_a_mono_file_that_reads_back()
+        {
+            string name = TempFile(new byte[0]);
+            var wave = new WaveformAudio();
+            wave.SetData(new short[] { 100, -200, 300 }, 11025);
+
+            Assert.True(wave.Write(name));
+
+            byte[] written = File.ReadAllBytes(name);
+            Assert.Equal(written.Length - 8, BitConverter.ToInt32(written, 4));
+            Assert.Equal(6, BitConverter.ToInt32(written, written.Length - 10));
+            Assert.Equal(Samples(100, -200, 300), written.Skip(written.Length - 6));
+            var back = new WaveformAudio();
+            Assert.True(back.Read(name));
+            Assert.Equal(11025, back.SamplingFrq);
+            Assert.Equal(1, back.NumberOfChannels);
+            back.ToShortMono();
+            var mono = new short[3];
+            back.GetData(mono);
+            Assert.Equal(new short[] { 100, -200, 300 }, mono);
+            Assert.Empty(shown_);
+        }
+
+        [Fact]
+        public void SetData_float_writes_the_samples_it_was_given()
+        {
+            string name = TempFile(new byte[0]);
+            var wave = new WaveformAudio();
+            wave.SetData(new float[] { 32767f, -32768f }, 8000);
+
+            Assert.True(wave.Write(name));
+
+            Assert.Equal(Samples(32767, -32768), File.ReadAllBytes(name).Skip(48));
+        }
+
+        [Fact]
+        public void SetData_float_reports_a_value_out_of_the_short_range()
+        {
+            new WaveformAudio().SetData(new float[] { 0f, 32768f }, 8000);
+            new WaveformAudioEx().SetData(new float[] { 0f }, new float[] { -32769f }, 8000);
+
+            Assert.Equal(new[] { "short型で表せないデータです．", "short型で表せないデータです．" }, shown_);
+        }
+
+        [Fact]
+        public void Write_and_GetData_report_missing_data()
+        {
+            var wave = new WaveformAudio();
+            Assert.False(wave.Write(TempFile(new byte[0])));
+
+            wave.SetData(new short[] { 1 }, 8000);
+            Assert.False(wave.Write(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "no folder.wav")));
+
+            wave.Read(TempFile(Riff(Fmt(1, 16, 8000), Chunk("data", new byte[0]))));
+            wave.ToShortMono();
+            Assert.Equal(0, wave.GetData(new short[0]));
+
+            Assert.Equal(new[] { "データが準備されていません", "ファイルのオープンに失敗しました．", "変換されたデータが準備されていません．" }, shown_);
+        }
+
+        // ---- job 5: set stereo samples and write ----
+
+        [Fact]
+        public void Stereo_SetData_and_Write_make_a_file_that_reads_back()
+        {
+            string name = TempFile(new byte[0]);
+            var wave = new WaveformAudioEx();
+            wave.SetData(new short[] { 1, 2, 3 }, new short[] { -1, -2, -3 }, 44100);
+
+            Assert.True(wave.Write(name));
+
+            var back = new WaveformAudioEx();
+            Assert.True(back.Read(name));
+            Assert.Equal(3, back.Length);
+            Assert.Equal(44100, back.SamplingFrq);
+            Assert.Equal(2, back.NumberOfChannels);
+            back.ToShortStereo();
+            var left = new short[3];
+            var right = new short[3];
+            back.GetData(left, right);
+            Assert.Equal(new short[] { 1, 2, 3 }, left);
+            Assert.Equal(new short[] { -1, -2, -3 }, right);
+            Assert.Empty(shown_);
+        }
+
+        // ---- job 6: play ----
+
+        [Fact]
+        public void PlayOriginal_and_Play_play_the_loaded_and_the_set_sound()
+        {
+            string played = TempFile(new byte[0]);
+            Environment.SetEnvironmentVariable("WAVEOUT_FILE", played);
+            try
+            {
+                var wave = new WaveformAudioEx();
+                wave.Read(TempFile(Riff(Fmt(2, 16, 8000), Chunk("data", Samples(5, 6, 7, 8)))));
+
+                Assert.True(wave.PlayOriginal());
+                wave.WaitEndOfPlay();
+                Assert.False(wave.IsPlay);
+                wave.SetData(new short[] { 9, 10 }, 8000);
+                Assert.True(wave.Play());
+                wave.WaitEndOfPlay();
+                wave.SetData(new short[] { 11 }, new short[] { 12 }, 8000);
+                Assert.True(wave.Play());
+                wave.ResetPlay();
+                Assert.False(wave.IsPlay);
+
+                Assert.Equal(Samples(5, 6, 7, 8, 9, 10, 11, 12), File.ReadAllBytes(played));
+                Assert.Empty(shown_);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WAVEOUT_FILE", null);
+            }
+        }
+
+        [Fact]
+        public void PlayOriginal_after_a_non_PCM_read_reports_it()
+        {
+            var wave = new WaveformAudio();
+            wave.Read(TempFile(Riff(Fmt(1, 32, 8000, 3), Chunk("data", new byte[4]))));
+
+            Assert.False(wave.PlayOriginal());
+
+            Assert.Equal(new[] { "PCM 以外のデータ形式は扱えません．", "PCM 以外のデータ形式は扱えません．" }, shown_);
+        }
+
+        // ---- wave files made here, byte by byte ----
+
+        private string TempFile(byte[] contents)
+        {
+            string name = Path.GetTempFileName();
+            files_.Add(name);
+            File.WriteAllBytes(name, contents);
+            return name;
+        }
+
+        private static byte[] Chunk(string id, byte[] body)
+        {
+            byte[] pad = new byte[body.Length % 2];
+            return Encoding.ASCII.GetBytes(id).Concat(BitConverter.GetBytes(body.Length)).Concat(body).Concat(pad).ToArray();
+        }
+
+        private static byte[] Riff(params byte[][] chunks)
+        {
+            return Chunk("RIFF", Encoding.ASCII.GetBytes("WAVE").Concat(chunks.SelectMany(chunk => chunk)).ToArray());
+        }
+
+        private static byte[] Fmt(int channels, int bits, int rate, short tag = 1)
+        {
+            short align = (short)(channels * bits / 8);
+            byte[][] fields =
+            {
+                BitConverter.GetBytes(tag), BitConverter.GetBytes((short)channels), BitConverter.GetBytes(rate),
+                BitConverter.GetBytes(rate * align), BitConverter.GetBytes(align), BitConverter.GetBytes((short)bits),
+            };
+            return Chunk("fmt ", fields.SelectMany(field => field).ToArray());
+        }
+
+        private static byte[] Samples(params short[] samples)
+        {
+            return samples.SelectMany(sample => BitConverter.GetBytes(sample)).ToArray();
+        }
+    }
+}
