@@ -5,8 +5,8 @@ namespace WaveformAudioExample
 {
     /// <summary>
     /// 使用例．入力 *.wav を読み込んで長さ，サンプリング周波数，チャンネル数を表示し，
-    /// モノラル（ステレオならば左右にも）に変換したデータを出力 *.wav に書き出して，
-    /// 元の音と書き出した音を再生します．
+    /// モノラルに（ステレオならば左右にも）変換して，モノラルならモノラルのデータを，
+    /// ステレオなら左右のデータを出力 *.wav に書き出し，元の音と書き出した音を再生します．
     /// </summary>
     internal static class Program
     {
@@ -14,23 +14,23 @@ namespace WaveformAudioExample
         {
             if (args.Length != 2)
             {
-                Console.Error.WriteLine("使い方: WaveformAudioExample 入力.wav 出力.wav");
+                Console.Error.WriteLine("使い方：WaveformAudioExample 入力.wav 出力.wav");
                 return 2;
             }
 
-            var wave = new WaveformAudioEx();
+            WaveformAudioEx wave = new WaveformAudioEx();
             if (!wave.Read(args[0])) { return 1; }
             Console.WriteLine("Length: {0}, SamplingFrq: {1} Hz, NumberOfChannels: {2}",
                 wave.Length, wave.SamplingFrq, wave.NumberOfChannels);
 
-            var mono = new short[wave.Length];
+            short[] mono = new short[wave.Length];
             wave.ToShortMono();
             wave.GetData(mono);
 
             if (wave.NumberOfChannels == 2)
             {
-                var left = new short[wave.Length];
-                var right = new short[wave.Length];
+                short[] left = new short[wave.Length];
+                short[] right = new short[wave.Length];
                 wave.ToShortStereo();
                 wave.GetData(left, right);
                 wave.SetData(left, right, wave.SamplingFrq);

@@ -8,15 +8,17 @@ using System.Windows.Forms;
 using Xunit;
 using Zentelix.WaveformAudio;
 
-// The library's message boxes run on the test's thread: one test at a time.
+// メッセージボックスはテストのスレッドで開くので，テストは一つずつ実行する．
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Zentelix.WaveformAudio.Tests
 {
     /// <summary>
-    /// The six jobs of the library, and the faults that they report in a message box.
-    /// Run under xvfb-run: a timer closes each box and keeps its text in shown_.
+    /// WaveformAudio と WaveformAudioEx の六つの仕事と，メッセージボックスで知らせるエラーのテスト．
     /// </summary>
+    /// <remarks>
+    /// xvfb-run の下で実行します．タイマーが開いたボックスを閉じて，その文を shown_ に記録します．
+    /// </remarks>
     public class WaveformAudioTests : IDisposable
     {
         private readonly List<string> shown_ = new List<string>();
@@ -25,7 +27,7 @@ namespace Zentelix.WaveformAudio.Tests
 
         public WaveformAudioTests()
         {
-            // Mono's message box is a form that keeps its text in msgbox_text.
+            // Mono のメッセージボックスは，本文を msgbox_text に持つフォーム．
             closer_.Tick += (sender, e) =>
             {
                 foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
@@ -44,12 +46,12 @@ namespace Zentelix.WaveformAudio.Tests
             files_.ForEach(File.Delete);
         }
 
-        // ---- job 1: read ----
+        // ---- 仕事 1：読み込み ----
 
         [Fact]
         public void Read_gives_length_rate_and_channels()
         {
-            var wave = new WaveformAudio();
+            WaveformAudio wave = new WaveformAudio();
 
             Assert.True(wave.Read(TempFile(Riff(Fmt(2, 16, 22050), Chunk("data", Samples(1, 2, 3, 4, 5, 6))))));
 
@@ -63,11 +65,11 @@ namespace Zentelix.WaveformAudio.Tests
         public void Read_passes_over_other_chunks_and_a_longer_fmt_chunk()
         {
             byte[] fmt = Chunk("fmt ", Fmt(1, 16, 8000).Skip(8).Concat(new byte[] { 0, 0 }).ToArray());
-            var wave = new WaveformAudio();
+            WaveformAudio wave = new WaveformAudio();
 
             Assert.True(wave.Read(TempFile(Riff(fmt, Chunk("LIST", new byte[] { 1, 2, 3 }), Chunk("data", Samples(7, -7))))));
             wave.ToShortMono();
-            var mono = new short[2];
+            short[] mono = new short[2];
             wave.GetData(mono);
 
             Assert.Equal(new short[] { 7, -7 }, mono);
@@ -98,17 +100,17 @@ namespace Zentelix.WaveformAudio.Tests
             Assert.Equal(new[] { message }, shown_);
         }
 
-        // ---- job 2: convert to mono ----
+        // ---- 仕事 2：モノラルへの変換 ----
 
         [Fact]
         public void ToShortMono_averages_stereo_and_GetData_gives_short_and_float()
         {
-            var wave = new WaveformAudio();
+            WaveformAudio wave = new WaveformAudio();
             wave.Read(TempFile(Riff(Fmt(2, 16, 8000), Chunk("data", Samples(1000, 3000, -32768, -32768, 32767, 32767)))));
 
             wave.ToShortMono();
-            var mono = new short[3];
-            var real = new float[3];
+            short[] mono = new short[3];
+            float[] real = new float[3];
 
             Assert.Equal(3, wave.GetData(mono));
             Assert.Equal(3, wave.GetData(real));
@@ -122,27 +124,27 @@ namespace Zentelix.WaveformAudio.Tests
         [InlineData(1, 16, new byte[] { 0, 128, 232, 3, 255, 127 }, new short[] { -32768, 1000, 32767 })]
         public void ToShortMono_converts_8_bit_and_mono_data(int channels, int bits, byte[] data, short[] expected)
         {
-            var wave = new WaveformAudio();
+            WaveformAudio wave = new WaveformAudio();
             wave.Read(TempFile(Riff(Fmt(channels, bits, 8000), Chunk("data", data))));
 
             wave.ToShortMono();
-            var mono = new short[expected.Length];
+            short[] mono = new short[expected.Length];
             wave.GetData(mono);
 
             Assert.Equal(expected, mono);
         }
 
-        // ---- job 3: split stereo ----
+        // ---- 仕事 3：ステレオの左右への分離 ----
 
         [Fact]
         public void ToShortStereo_splits_left_and_right()
         {
-            var wave = new WaveformAudioEx();
+            WaveformAudioEx wave = new WaveformAudioEx();
             wave.Read(TempFile(Riff(Fmt(2, 16, 8000), Chunk("data", Samples(1, -1, 2, -2)))));
-            var left = new short[2];
-            var right = new short[2];
-            var leftReal = new float[2];
-            var rightReal = new float[2];
+            short[] left = new short[2];
+            short[] right = new short[2];
+            float[] leftReal = new float[2];
+            float[] rightReal = new float[2];
 
             Assert.True(wave.ToShortStereo());
             Assert.Equal(2, wave.GetData(left, right));
@@ -157,10 +159,10 @@ namespace Zentelix.WaveformAudio.Tests
         [Fact]
         public void ToShortStereo_converts_8_bit_data()
         {
-            var wave = new WaveformAudioEx();
+            WaveformAudioEx wave = new WaveformAudioEx();
             wave.Read(TempFile(Riff(Fmt(2, 8, 8000), Chunk("data", new byte[] { 0, 255 }))));
-            var left = new short[1];
-            var right = new short[1];
+            short[] left = new short[1];
+            short[] right = new short[1];
 
             wave.ToShortStereo();
             wave.GetData(left, right);
@@ -172,7 +174,7 @@ namespace Zentelix.WaveformAudio.Tests
         [Fact]
         public void ToShortStereo_refuses_mono_data()
         {
-            var wave = new WaveformAudioEx();
+            WaveformAudioEx wave = new WaveformAudioEx();
             wave.Read(TempFile(Riff(Fmt(1, 16, 8000), Chunk("data", Samples(1)))));
 
             Assert.False(wave.ToShortStereo());
@@ -180,13 +182,13 @@ namespace Zentelix.WaveformAudio.Tests
             Assert.Equal(new[] { "データがステレオではありません．" }, shown_);
         }
 
-        // ---- job 4: set mono samples and write ----
+        // ---- 仕事 4：モノラルのデータの設定と書き込み ----
 
         [Fact]
         public void SetData_and_Write_make_a_mono_file_that_reads_back()
         {
             string name = TempFile(new byte[0]);
-            var wave = new WaveformAudio();
+            WaveformAudio wave = new WaveformAudio();
             wave.SetData(new short[] { 100, -200, 300 }, 11025);
 
             Assert.True(wave.Write(name));
@@ -195,12 +197,12 @@ namespace Zentelix.WaveformAudio.Tests
             Assert.Equal(written.Length - 8, BitConverter.ToInt32(written, 4));
             Assert.Equal(6, BitConverter.ToInt32(written, written.Length - 10));
             Assert.Equal(Samples(100, -200, 300), written.Skip(written.Length - 6));
-            var back = new WaveformAudio();
+            WaveformAudio back = new WaveformAudio();
             Assert.True(back.Read(name));
             Assert.Equal(11025, back.SamplingFrq);
             Assert.Equal(1, back.NumberOfChannels);
             back.ToShortMono();
-            var mono = new short[3];
+            short[] mono = new short[3];
             back.GetData(mono);
             Assert.Equal(new short[] { 100, -200, 300 }, mono);
             Assert.Empty(shown_);
@@ -209,13 +211,17 @@ namespace Zentelix.WaveformAudio.Tests
         [Fact]
         public void SetData_float_writes_the_samples_it_was_given()
         {
-            string name = TempFile(new byte[0]);
-            var wave = new WaveformAudio();
+            string mono = TempFile(new byte[0]);
+            string stereo = TempFile(new byte[0]);
+            WaveformAudioEx wave = new WaveformAudioEx();
+
             wave.SetData(new float[] { 32767f, -32768f }, 8000);
+            Assert.True(wave.Write(mono));
+            wave.SetData(new float[] { 1f }, new float[] { -1f }, 8000);
+            Assert.True(wave.Write(stereo));
 
-            Assert.True(wave.Write(name));
-
-            Assert.Equal(Samples(32767, -32768), File.ReadAllBytes(name).Skip(48));
+            Assert.Equal(Samples(32767, -32768), File.ReadAllBytes(mono).Skip(48));
+            Assert.Equal(Samples(1, -1), File.ReadAllBytes(stereo).Skip(48));
         }
 
         [Fact]
@@ -230,7 +236,7 @@ namespace Zentelix.WaveformAudio.Tests
         [Fact]
         public void Write_and_GetData_report_missing_data()
         {
-            var wave = new WaveformAudio();
+            WaveformAudio wave = new WaveformAudio();
             Assert.False(wave.Write(TempFile(new byte[0])));
 
             wave.SetData(new short[] { 1 }, 8000);
@@ -243,32 +249,32 @@ namespace Zentelix.WaveformAudio.Tests
             Assert.Equal(new[] { "データが準備されていません", "ファイルのオープンに失敗しました．", "変換されたデータが準備されていません．" }, shown_);
         }
 
-        // ---- job 5: set stereo samples and write ----
+        // ---- 仕事 5：ステレオのデータの設定と書き込み ----
 
         [Fact]
         public void Stereo_SetData_and_Write_make_a_file_that_reads_back()
         {
             string name = TempFile(new byte[0]);
-            var wave = new WaveformAudioEx();
+            WaveformAudioEx wave = new WaveformAudioEx();
             wave.SetData(new short[] { 1, 2, 3 }, new short[] { -1, -2, -3 }, 44100);
 
             Assert.True(wave.Write(name));
 
-            var back = new WaveformAudioEx();
+            WaveformAudioEx back = new WaveformAudioEx();
             Assert.True(back.Read(name));
             Assert.Equal(3, back.Length);
             Assert.Equal(44100, back.SamplingFrq);
             Assert.Equal(2, back.NumberOfChannels);
             back.ToShortStereo();
-            var left = new short[3];
-            var right = new short[3];
+            short[] left = new short[3];
+            short[] right = new short[3];
             back.GetData(left, right);
             Assert.Equal(new short[] { 1, 2, 3 }, left);
             Assert.Equal(new short[] { -1, -2, -3 }, right);
             Assert.Empty(shown_);
         }
 
-        // ---- job 6: play ----
+        // ---- 仕事 6：再生 ----
 
         [Fact]
         public void PlayOriginal_and_Play_play_the_loaded_and_the_set_sound()
@@ -277,7 +283,7 @@ namespace Zentelix.WaveformAudio.Tests
             Environment.SetEnvironmentVariable("WAVEOUT_FILE", played);
             try
             {
-                var wave = new WaveformAudioEx();
+                WaveformAudioEx wave = new WaveformAudioEx();
                 wave.Read(TempFile(Riff(Fmt(2, 16, 8000), Chunk("data", Samples(5, 6, 7, 8)))));
 
                 Assert.True(wave.PlayOriginal());
@@ -303,7 +309,7 @@ namespace Zentelix.WaveformAudio.Tests
         [Fact]
         public void PlayOriginal_after_a_non_PCM_read_reports_it()
         {
-            var wave = new WaveformAudio();
+            WaveformAudio wave = new WaveformAudio();
             wave.Read(TempFile(Riff(Fmt(1, 32, 8000, 3), Chunk("data", new byte[4]))));
 
             Assert.False(wave.PlayOriginal());
@@ -311,7 +317,7 @@ namespace Zentelix.WaveformAudio.Tests
             Assert.Equal(new[] { "PCM 以外のデータ形式は扱えません．", "PCM 以外のデータ形式は扱えません．" }, shown_);
         }
 
-        // ---- wave files made here, byte by byte ----
+        // ---- テスト用の *.wav をバイト単位で作る ----
 
         private string TempFile(byte[] contents)
         {
