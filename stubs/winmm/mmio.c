@@ -58,6 +58,12 @@ static int write32(FILE *file, uint32_t value)
     return fwrite(b, 1, 4, file) == 4;
 }
 
+/* Moves to the end of a chunk, padded to an even offset. */
+static int seek_past(FILE *file, const MMCKINFO *chunk)
+{
+    return fseek(file, (long)chunk->dwDataOffset + chunk->ckSize + (chunk->ckSize & 1), SEEK_SET) == 0;
+}
+
 /* Opens for reading, or creates for writing; NULL when the file can't be opened. */
 FILE *mmioOpen(const char *szFileName, void *lpmmioinfo, uint32_t dwOpenFlags)
 {
@@ -119,7 +125,7 @@ uint32_t mmioDescend(FILE *hmmio, MMCKINFO *lpck, const MMCKINFO *lpckParent, ui
         {
             return 0;
         }
-        if (fseek(hmmio, (long)lpck->dwDataOffset + lpck->ckSize + (lpck->ckSize & 1), SEEK_SET) != 0)
+        if (!seek_past(hmmio, lpck))
         {
             return MMIOERR_CHUNKNOTFOUND;
         }
@@ -162,7 +168,7 @@ uint32_t mmioAscend(FILE *hmmio, MMCKINFO *lpck, uint32_t wFlags)
         }
         lpck->dwFlags &= ~MMIO_DIRTY;
     }
-    if (fseek(hmmio, (long)lpck->dwDataOffset + lpck->ckSize + (lpck->ckSize & 1), SEEK_SET) != 0)
+    if (!seek_past(hmmio, lpck))
     {
         return MMIOERR_CANNOTSEEK;
     }
