@@ -178,8 +178,10 @@ namespace Zentelix.WaveformAudio.Tests
             wave.Read(TempFile(Riff(Fmt(1, 16, 8000), Chunk("data", Samples(1)))));
 
             Assert.False(wave.ToShortStereo());
+            Assert.Equal(0, wave.GetData(new short[1], new short[1]));
+            Assert.Equal(0, wave.GetData(new float[1], new float[1]));
 
-            Assert.Equal(new[] { "データがステレオではありません．" }, shown_);
+            Assert.Equal(new[] { "データがステレオではありません．", "変換されたデータが準備されていません．", "変換されたデータが準備されていません．" }, shown_);
         }
 
         // ---- 仕事 4：モノラルのデータの設定と書き込み ----
@@ -237,6 +239,7 @@ namespace Zentelix.WaveformAudio.Tests
         public void Write_and_GetData_report_missing_data()
         {
             WaveformAudio wave = new WaveformAudio();
+            Assert.Equal(0, wave.GetData(new float[0]));
             Assert.False(wave.Write(TempFile(new byte[0])));
 
             wave.SetData(new short[] { 1 }, 8000);
@@ -246,7 +249,7 @@ namespace Zentelix.WaveformAudio.Tests
             wave.ToShortMono();
             Assert.Equal(0, wave.GetData(new short[0]));
 
-            Assert.Equal(new[] { "データが準備されていません", "ファイルのオープンに失敗しました．", "変換されたデータが準備されていません．" }, shown_);
+            Assert.Equal(new[] { "変換されたデータが準備されていません．", "データが準備されていません", "ファイルのオープンに失敗しました．", "変換されたデータが準備されていません．" }, shown_);
         }
 
         // ---- 仕事 5：ステレオのデータの設定と書き込み ----

@@ -68,7 +68,7 @@ namespace Zentelix.WaveformAudio
 
         private byte[] inBuffer_;           // 入力データのバッファ
         private byte[] outBuffer_;          // 出力データのバッファ（再生はこっちや）
-        private short[] xn_;                // モノラルの出力はこっちや．
+        private short[] xn_ = new short[0]; // モノラルの出力はこっちや．
 
         private WAVEFORMATEX fmtIn_;        // 読み込んだWAVデータの形式
         private WAVEFORMATEX fmtOut_;       // 書き出すWAVデータの形式

@@ -8,8 +8,8 @@ namespace Zentelix.WaveformAudio
     /// </remarks>
     public class WaveformAudioEx : WaveformAudio
     {
-        private short[] xnL_;           // ステレオの output 用
-        private short[] xnR_;           // ステレオの output 用
+        private short[] xnL_ = new short[0];    // ステレオの output 用
+        private short[] xnR_ = new short[0];    // ステレオの output 用
 
         /// <summary>
         /// コンストラクタ
