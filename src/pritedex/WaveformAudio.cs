@@ -80,7 +80,9 @@ namespace Zentelix.WaveformAudio
         // WAV再生用
         private IntPtr  hwo_;               // 再生操作用のポインタ
 
-        private WAVEHDR waveHeader_;        // 再生管理用
+        private WAVEHDR[] waveHeader_ = new WAVEHDR[1];  // 再生管理用（再生中は固定する）
+        private GCHandle hBuffer_;          // 再生中の出力データの固定用
+        private GCHandle hHeader_;          // 再生中のヘッダの固定用
 
         // ファイルのサイズ設定用
         private readonly int maxSize_;      // WAVデータのバイトサイズ上限
@@ -273,12 +275,14 @@ namespace Zentelix.WaveformAudio
         /// </summary>
         public void WaitEndOfPlay()
         {
-            waveOutUnprepareHeader(hwo_, ref waveHeader_, (uint)sizeOfWAVEHDR_);
+            waveOutUnprepareHeader(hwo_, ref waveHeader_[0], (uint)sizeOfWAVEHDR_);
             do
             {   // WaitEndOfPlay
             } while (IsPlay);
             waveOutClose(hwo_);
             flagOpen_ = false;
+            if (hBuffer_.IsAllocated) { hBuffer_.Free(); }
+            if (hHeader_.IsAllocated) { hHeader_.Free(); }
         }
 
         /// <summary>
@@ -289,9 +293,11 @@ namespace Zentelix.WaveformAudio
             if (!flagOpen_) { return; }
 
             waveOutReset(hwo_);
-            waveOutUnprepareHeader(hwo_, ref waveHeader_, (uint)sizeOfWAVEHDR_);
+            waveOutUnprepareHeader(hwo_, ref waveHeader_[0], (uint)sizeOfWAVEHDR_);
             waveOutClose(hwo_);
             flagOpen_ = false;
+            if (hBuffer_.IsAllocated) { hBuffer_.Free(); }
+            if (hHeader_.IsAllocated) { hHeader_.Free(); }
         }
 
         /// <summary>
@@ -389,7 +395,7 @@ namespace Zentelix.WaveformAudio
 
 
                 // audio wave is playing or stopped.
-                return !((waveHeader_.dwFlags & WHDR_DONE) == WHDR_DONE);
+                return !((waveHeader_[0].dwFlags & WHDR_DONE) == WHDR_DONE);
             }
         }
 
@@ -588,23 +594,26 @@ namespace Zentelix.WaveformAudio
             }
             flagOpen_ = true;
 
-            GCHandle hObject = GCHandle.Alloc(buffer, GCHandleType.Pinned);
-            waveHeader_.lpData = hObject.AddrOfPinnedObject();
-            waveHeader_.dwBufferLength = (uint)(fmt.nBlockAlign * nData_);
-            waveHeader_.dwFlags = 0;
-            waveHeader_.dwLoops = 0;
+            // ドライバは再生が終わるまでバッファとヘッダを使うので，ResetPlay か WaitEndOfPlay まで固定しておく．
+            hBuffer_ = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            hHeader_ = GCHandle.Alloc(waveHeader_, GCHandleType.Pinned);
+            waveHeader_[0].lpData = hBuffer_.AddrOfPinnedObject();
+            waveHeader_[0].dwBufferLength = (uint)(fmt.nBlockAlign * ((buffer?.Length ?? 0) / fmt.nBlockAlign));
+            waveHeader_[0].dwFlags = 0;
+            waveHeader_[0].dwLoops = 0;
 
-            error = waveOutPrepareHeader(hwo_, ref waveHeader_, (uint)sizeOfWAVEHDR_);
-            if (hObject.IsAllocated) { hObject.Free(); }
+            error = waveOutPrepareHeader(hwo_, ref waveHeader_[0], (uint)sizeOfWAVEHDR_);
             if (error != MMSYSERR_NOERROR)
             {
                 ErrorMessage("ウェーブヘッダの初期化に失敗しました．");
                 waveOutClose(hwo_);
+                hBuffer_.Free();
+                hHeader_.Free();
                 return false;
             }
 
             // START PLAY
-            waveOutWrite(hwo_, ref waveHeader_, (uint)sizeOfWAVEHDR_);
+            waveOutWrite(hwo_, ref waveHeader_[0], (uint)sizeOfWAVEHDR_);
 
             return true;
         }
