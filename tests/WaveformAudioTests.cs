@@ -288,19 +288,24 @@ namespace Zentelix.WaveformAudio.Tests
             {
                 WaveformAudioEx wave = new WaveformAudioEx();
                 wave.Read(TempFile(Riff(Fmt(2, 16, 8000), Chunk("data", Samples(5, 6, 7, 8)))));
+                short[] longer = Enumerable.Range(0, 800).Select(i => (short)i).ToArray();
+                wave.SetData(longer, 8000);
 
-                Assert.True(wave.PlayOriginal());
+                // 0.1 秒の再生中にごみ集めでオブジェクトが動いても，デバイスは同じバッファとヘッダを使う．
+                Assert.True(wave.Play());
+                GC.Collect();
                 wave.WaitEndOfPlay();
                 Assert.False(wave.IsPlay);
-                wave.SetData(new short[] { 9, 10 }, 8000);
-                Assert.True(wave.Play());
+                // 元の音は，設定したデータより短くても元の長さだけ再生する．
+                Assert.True(wave.PlayOriginal());
                 wave.WaitEndOfPlay();
-                wave.SetData(new short[] { 11 }, new short[] { 12 }, 8000);
+                // 1 秒の音を止めると，再生されない．
+                wave.SetData(longer, longer, 800);
                 Assert.True(wave.Play());
                 wave.ResetPlay();
                 Assert.False(wave.IsPlay);
 
-                Assert.Equal(Samples(5, 6, 7, 8, 9, 10, 11, 12), File.ReadAllBytes(played));
+                Assert.Equal(Samples(longer).Concat(Samples(5, 6, 7, 8)), File.ReadAllBytes(played));
                 Assert.Empty(shown_);
             }
             finally

@@ -4,23 +4,31 @@
  * the functions that Zentelix.WaveformAudio calls are here, each with the
  * signature of its DllImport declaration.
  *
- * waveOutWrite "plays" the whole buffer at once: it says on standard error
- * what it played (channels, rate, bits, bytes), appends the bytes to the
- * file that the environment variable WAVEOUT_FILE names, if any, and sets
- * WHDR_DONE in the caller's header before it returns.  Nothing writes into a
- * caller's header after a call has returned.
+ * As a real device does, waveOutWrite returns at once, and the device plays
+ * the buffer on a thread of its own for as long as the sound lasts.  When
+ * that time has passed, the thread reads the caller's buffer, says on
+ * standard error what it played (channels, rate, bits, bytes), appends the
+ * bytes to the file that the environment variable WAVEOUT_FILE names, if any,
+ * and sets WHDR_DONE in the caller's header.  waveOutReset stops it before
+ * that: nothing is played and the header is marked done.  Until then the
+ * device keeps the addresses of the caller's header and buffer, and
+ * waveOutUnprepareHeader and waveOutClose answer WAVERR_STILLPLAYING.
  *
  * Built with gcc, together with mmio.c, into libwinmm.so.
  */
+#include <errno.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
+#include <time.h>
 
 #define WHDR_DONE            0x00000001
 #define WHDR_PREPARED        0x00000002
 #define MMSYSERR_INVALHANDLE 5
 #define MMSYSERR_NOMEM       7
 #define MMSYSERR_INVALPARAM  11
+#define WAVERR_STILLPLAYING  33
 #define WAVERR_UNPREPARED    34
 
 typedef struct
@@ -51,11 +59,61 @@ typedef struct
 {
     int open;
     WAVEFORMATEX format;
+    pthread_mutex_t lock;
+    pthread_cond_t changed;     /* signalled when a reset asks to stop and when playing ends */
+    WAVEHDR *playing;           /* the header being played, NULL when none */
+    int stopping;               /* set by waveOutReset */
 } Device;
 
 static int is_open(const Device *hwo)
 {
     return hwo != NULL && hwo->open;
+}
+
+static int is_playing(Device *hwo)
+{
+    pthread_mutex_lock(&hwo->lock);
+    int playing = hwo->playing != NULL;
+    pthread_mutex_unlock(&hwo->lock);
+    return playing;
+}
+
+/* The device's thread: waits as long as the buffer sounds, unless it is reset, then plays it. */
+static void *play(void *argument)
+{
+    Device *device = argument;
+    pthread_mutex_lock(&device->lock);
+    WAVEHDR *header = device->playing;
+
+    uint64_t rate = device->format.nAvgBytesPerSec != 0 ? device->format.nAvgBytesPerSec : 1;
+    uint64_t nanoseconds = header->dwBufferLength * 1000000000ull / rate;
+    struct timespec end;
+    clock_gettime(CLOCK_REALTIME, &end);
+    nanoseconds += (uint64_t)end.tv_nsec;
+    end.tv_sec += (time_t)(nanoseconds / 1000000000ull);
+    end.tv_nsec = (long)(nanoseconds % 1000000000ull);
+    while (!device->stopping && pthread_cond_timedwait(&device->changed, &device->lock, &end) != ETIMEDOUT) { }
+
+    if (!device->stopping)
+    {
+        fprintf(stderr, "waveOut: played %u channel(s), %u Hz, %u bits, %u bytes\n",
+                device->format.nChannels, device->format.nSamplesPerSec,
+                device->format.wBitsPerSample, header->dwBufferLength);
+
+        const char *name = getenv("WAVEOUT_FILE");
+        FILE *file = (name != NULL && *name != '\0') ? fopen(name, "ab") : NULL;
+        if (file != NULL)
+        {
+            fwrite(header->lpData, 1, header->dwBufferLength, file);
+            fclose(file);
+        }
+    }
+
+    header->dwFlags |= WHDR_DONE;
+    device->playing = NULL;
+    pthread_cond_broadcast(&device->changed);
+    pthread_mutex_unlock(&device->lock);
+    return NULL;
 }
 
 uint32_t waveOutOpen(Device **phwo, uint32_t uDeviceID, const WAVEFORMATEX *pwfx,
@@ -65,6 +123,10 @@ uint32_t waveOutOpen(Device **phwo, uint32_t uDeviceID, const WAVEFORMATEX *pwfx
     if (device == NULL) { return MMSYSERR_NOMEM; }
     device->open = 1;
     device->format = *pwfx;
+    pthread_mutex_init(&device->lock, NULL);
+    pthread_cond_init(&device->changed, NULL);
+    device->playing = NULL;
+    device->stopping = 0;
     *phwo = device;
     return 0;
 }
@@ -72,13 +134,22 @@ uint32_t waveOutOpen(Device **phwo, uint32_t uDeviceID, const WAVEFORMATEX *pwfx
 uint32_t waveOutClose(Device *hwo)
 {
     if (!is_open(hwo)) { return MMSYSERR_INVALHANDLE; }
+    if (is_playing(hwo)) { return WAVERR_STILLPLAYING; }
     hwo->open = 0;
     return 0;
 }
 
+/* Stops the buffer being played, if any, and waits until the device's thread has marked it done. */
 uint32_t waveOutReset(Device *hwo)
 {
-    return is_open(hwo) ? 0 : MMSYSERR_INVALHANDLE;
+    if (!is_open(hwo)) { return MMSYSERR_INVALHANDLE; }
+    pthread_mutex_lock(&hwo->lock);
+    hwo->stopping = 1;
+    pthread_cond_broadcast(&hwo->changed);
+    while (hwo->playing != NULL) { pthread_cond_wait(&hwo->changed, &hwo->lock); }
+    hwo->stopping = 0;
+    pthread_mutex_unlock(&hwo->lock);
+    return 0;
 }
 
 uint32_t waveOutPrepareHeader(Device *hwo, WAVEHDR *pwh, uint32_t cbwh)
@@ -92,27 +163,26 @@ uint32_t waveOutPrepareHeader(Device *hwo, WAVEHDR *pwh, uint32_t cbwh)
 uint32_t waveOutUnprepareHeader(Device *hwo, WAVEHDR *pwh, uint32_t cbwh)
 {
     if (!is_open(hwo)) { return MMSYSERR_INVALHANDLE; }
+    if (is_playing(hwo)) { return WAVERR_STILLPLAYING; }
     pwh->dwFlags &= ~WHDR_PREPARED;
     return 0;
 }
 
+/* Hands the buffer to the device's thread and returns at once; one buffer is played at a time. */
 uint32_t waveOutWrite(Device *hwo, WAVEHDR *pwh, uint32_t cbwh)
 {
     if (!is_open(hwo)) { return MMSYSERR_INVALHANDLE; }
     if (!(pwh->dwFlags & WHDR_PREPARED)) { return WAVERR_UNPREPARED; }
+    if (is_playing(hwo)) { return WAVERR_STILLPLAYING; }
 
-    fprintf(stderr, "waveOut: played %u channel(s), %u Hz, %u bits, %u bytes\n",
-            hwo->format.nChannels, hwo->format.nSamplesPerSec,
-            hwo->format.wBitsPerSample, pwh->dwBufferLength);
-
-    const char *name = getenv("WAVEOUT_FILE");
-    FILE *file = (name != NULL && *name != '\0') ? fopen(name, "ab") : NULL;
-    if (file != NULL)
+    pwh->dwFlags &= ~WHDR_DONE;
+    hwo->playing = pwh;
+    pthread_t player;
+    if (pthread_create(&player, NULL, play, hwo) != 0)
     {
-        fwrite(pwh->lpData, 1, pwh->dwBufferLength, file);
-        fclose(file);
+        hwo->playing = NULL;
+        return MMSYSERR_NOMEM;
     }
-
-    pwh->dwFlags |= WHDR_DONE;
+    pthread_detach(player);
     return 0;
 }
