@@ -325,6 +325,19 @@ namespace Zentelix.WaveformAudio.Tests
             Assert.Equal(new[] { "PCM 以外のデータ形式は扱えません．", "PCM 以外のデータ形式は扱えません．" }, shown_);
         }
 
+        [Fact]
+        public void Play_without_SetData_reports_it_and_WaitEndOfPlay_returns()
+        {
+            WaveformAudio wave = new WaveformAudio();
+            wave.Read(TempFile(Riff(Fmt(1, 16, 8000), Chunk("data", Samples(1, 2)))));
+            wave.ToShortMono();
+
+            Assert.False(wave.Play());
+            wave.WaitEndOfPlay();
+
+            Assert.Equal(new[] { "ウェーブヘッダの初期化に失敗しました．" }, shown_);
+        }
+
         // ---- テスト用の *.wav をバイト単位で作る ----
 
         private string TempFile(byte[] contents)

@@ -607,6 +607,7 @@ namespace Zentelix.WaveformAudio
             {
                 ErrorMessage("ウェーブヘッダの初期化に失敗しました．");
                 waveOutClose(hwo_);
+                flagOpen_ = false;
                 hBuffer_.Free();
                 hHeader_.Free();
                 return false;
