@@ -233,14 +233,14 @@ namespace Zentelix.WaveformAudio
                 {   // モノラルのタイプ
                     for (int i = 0; i < nData_; i++)
                     {   // 適当にキャストしている感じです．
-                        xn_[i] = (short)GetShort(2 * i);
+                        xn_[i] = GetShort(2 * i);
                     }
                 }
                 else
                 {   // ステレオのタイプ
                     for (int i = 0; i < nData_; i++)
                     {   // 平均して，[-32768,32767] の範囲に収まるように適当に補正
-                        xn_[i] = (short)((GetShort(4 * i) + GetShort(4 * i + 2)) / (short)2);
+                        xn_[i] = (short)((GetShort(4 * i) + GetShort(4 * i + 2)) / 2);
                     }
                 }
             }
