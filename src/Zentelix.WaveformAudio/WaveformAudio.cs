@@ -185,10 +185,10 @@ namespace Zentelix.WaveformAudio
             subChunk.ckSize = (uint)nDataByte_;
             mmioCreateChunk(hmmio, ref subChunk, 0);
             GCHandle hObject = GCHandle.Alloc(outBuffer_, GCHandleType.Pinned);
-            int readsize = mmioWrite(hmmio, hObject.AddrOfPinnedObject(), nDataByte_);
+            int writesize = mmioWrite(hmmio, hObject.AddrOfPinnedObject(), nDataByte_);
             if (hObject.IsAllocated) { hObject.Free(); }
 
-            if (readsize != nDataByte_)
+            if (writesize != nDataByte_)
             {   // fail to mmioWrite.
                 return ErrorMessageClose("ファイルの書き込みに失敗しました．", hmmio);
             }
